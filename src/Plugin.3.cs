@@ -501,7 +501,7 @@ internal sealed class ToolBeltNet : MonoBehaviourPunCallbacks, Photon.Realtime.I
     /// names and counts.
     /// </summary>
     private const byte EventCode = 165;
-    private const string ModId = "modmaker.PEAK_Tool_Belt";
+    private const string ModId = Plugin.EventMagic;
     private const int NetVersion = 2;
     private const byte SubConfig = 1;
     private const byte SubConfigRequest = 2;

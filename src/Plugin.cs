@@ -429,7 +429,7 @@ public class Plugin : BaseUnityPlugin
         }
 
         GrantResult result = ToolBeltGrant.TryGive(entry);
-        if (result == GrantResult.None)
+        if (result == GrantResult.Failed)
         {
             return false;
         }

@@ -260,7 +260,7 @@ namespace PEAK_Tool_Belt
                 int before = ItemCatalog.Count;
                 try
                 {
-                    ItemCatalog.TryRefresh(force: true);
+                    ItemCatalog.TryRefresh(includeLoadedAssets: true);
                 }
                 catch (Exception refreshEx)
                 {
@@ -1196,7 +1196,7 @@ namespace PEAK_Tool_Belt
                 // This runs after the game recomputes its window status. It re-asserts the input
                 // and pause block while this menu or Plugin.Instance's window is open.
                 if (!IsOpen && (Plugin.Instance == null || !Plugin.Instance.IsOpen)) return;
-                MenuAccess.SetMenuWindowFlags(__instance, blockInput: true, blockPause: true);
+                MenuAccess.SetMenuWindowFlags(__instance, blocking: true, showingCursor: true);
             }
         }
 
@@ -1263,7 +1263,7 @@ namespace PEAK_Tool_Belt
             GUIManager gui = GUIManager.instance;
             // Without a GUIManager there is nothing to block.
             if (gui == null) return;
-            MenuAccess.SetMenuWindowFlags(gui, blockInput: block, blockPause: block);
+            MenuAccess.SetMenuWindowFlags(gui, blocking: block, showingCursor: block);
         }
 
     }

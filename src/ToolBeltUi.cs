@@ -1,5 +1,4 @@
 using System;
-using PEAK_Tool_Belt.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
