@@ -102,6 +102,9 @@ internal static class Program
             case "spawn":
                 if (GameWorld.SpawnOnGround(rest) == null) Console.WriteLine("! cannot spawn " + rest);
                 break;
+            case "dropslot":
+                Character.localCharacter.refs.items.DropItemFromSlotRPC(byte.Parse(rest, CultureInfo.InvariantCulture), Character.localCharacter.Center);
+                break;
             case "additem":
                 ItemDatabase.Instance.Add(parts[1], ushort.Parse(parts[2], CultureInfo.InvariantCulture), string.Join(" ", parts.Skip(3)));
                 break;
