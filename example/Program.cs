@@ -102,6 +102,12 @@ internal static class Program
             case "spawn":
                 if (GameWorld.SpawnOnGround(rest) == null) Console.WriteLine("! cannot spawn " + rest);
                 break;
+            case "dead":
+            case "passedout":
+                // The game's own events: the local character dies or passes out ("off" brings it back).
+                if (parts[0] == "dead") Character.localCharacter.data.dead = rest != "off";
+                else Character.localCharacter.data.fullyPassedOut = rest != "off";
+                break;
             case "additem":
                 ItemDatabase.Instance.Add(parts[1], ushort.Parse(parts[2], CultureInfo.InvariantCulture), string.Join(" ", parts.Skip(3)));
                 break;
