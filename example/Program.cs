@@ -105,6 +105,12 @@ internal static class Program
             case "dropslot":
                 Character.localCharacter.refs.items.DropItemFromSlotRPC(byte.Parse(rest, CultureInfo.InvariantCulture), Character.localCharacter.Center);
                 break;
+            case "dead":
+            case "passedout":
+                // The game's own events: the local character dies or passes out ("off" brings it back).
+                if (parts[0] == "dead") Character.localCharacter.data.dead = rest != "off";
+                else Character.localCharacter.data.fullyPassedOut = rest != "off";
+                break;
             case "additem":
                 ItemDatabase.Instance.Add(parts[1], ushort.Parse(parts[2], CultureInfo.InvariantCulture), string.Join(" ", parts.Skip(3)));
                 break;
