@@ -1046,6 +1046,9 @@ namespace PEAK_Tool_Belt
             // stays.
             string id = _listenId;
             _listenId = null;
+            // The menu hotkey is polled later this frame, in GUIManager.LateUpdate, so the press
+            // that picked the key must not also toggle the menu there.
+            _toggleFrame = Time.frameCount;
 
             if (key != KeyCode.None)
                 SetKey(id, key);
