@@ -827,6 +827,9 @@ namespace PEAK_Tool_Belt
                 bool owned = BeltStore.IsProtected(row.Item.Id, row.Item.PrefabName);
                 bool hostLocked = BeltStore.HostControls;
 
+                ToolBeltUi.SetToggleVisual(row.OnToggle, row.OnBelt);
+                ToolBeltUi.SetToggleVisual(row.ProtectedToggle, owned);
+
                 if (row.NameLabel != null)
                     row.NameLabel.color = row.OnBelt ? ToolBeltUi.Cream : ToolBeltUi.CreamDim;
 
