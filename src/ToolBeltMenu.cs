@@ -341,6 +341,8 @@ namespace PEAK_Tool_Belt
             _hotkeyKeyLabel = null;
             _columnsDropdown = null;
             _search = null;
+            // The rebuilt search box starts empty, so the filter it mirrors does too.
+            _filter = string.Empty;
             _presetNameField = null;
             _presetDropLabel = null;
             _presetListGo = null;
