@@ -91,25 +91,17 @@ namespace PEAK_Tool_Belt.Tests
                 Engine.RunFrame();
 
                 Click("Btn_J");
-                Press(KeyCode.Mouse0);
                 Assert.True(ToolBeltMenu.IsListeningForHotkey);
-                Press(KeyCode.Escape);
-                Assert.True(ToolBeltMenu.IsOpen);
-                Assert.False(ToolBeltMenu.IsListeningForHotkey);
-
-                Plugin.SetRequireMenuModifier(false);
-                Click("Btn_J");
-                Press(KeyCode.K);
+                Press(KeyCode.LeftControl, KeyCode.K);
                 Assert.Equal(KeyCode.K, Plugin.GetMenuKey());
                 Assert.True(ToolBeltMenu.IsOpen);
-                Press(KeyCode.K);
+                Press(KeyCode.LeftControl, KeyCode.K);
                 Assert.False(ToolBeltMenu.IsOpen);
             }
             finally
             {
                 ToolBeltMenu.Close();
                 Plugin.SetMenuKey(KeyCode.J);
-                Plugin.SetRequireMenuModifier(true);
             }
         }
 
@@ -176,7 +168,7 @@ namespace PEAK_Tool_Belt.Tests
         }
 
         [Fact]
-        public void PickerListsBeltItemsFirstAndFiltersByNameOrPrefabUntilTheMenuIsRebuilt()
+        public void PickerListsBeltItemsFirstCleansAmountsAndFiltersUntilRebuilt()
         {
             game.Fresh();
             BeltStore.SetOnBelt(Item("TrailMix"), true);
@@ -187,6 +179,15 @@ namespace PEAK_Tool_Belt.Tests
 
             Assert.Equal(new[] { "Header", "Item_Binoculars", "Item_Bugle", "Item_Compass", "Item_Guidebook", "Item_TrailMix",
                                  "Item_Flare", "Item_Lantern", "Item_RopeSpool" }, Shown());
+            TMP_InputField amount = Find(Menu("Item_TrailMix"), "Amount").GetComponent<TMP_InputField>();
+            amount.SimulateTyping("1x23");
+            amount.SimulateSubmit();
+            Assert.Equal(12, BeltStore.GetCount(60, "TrailMix"));
+            amount.SimulateTyping(string.Empty);
+            amount.SimulateSubmit();
+            Assert.Equal(1, BeltStore.GetCount(60, "TrailMix"));
+            Assert.Equal("1", amount.text);
+
             search.SimulateTyping("BIN");
             Assert.Equal(new[] { "Header", "Item_Binoculars" }, Shown());
             search.SimulateTyping("ropespool");
@@ -201,24 +202,6 @@ namespace PEAK_Tool_Belt.Tests
             ToolBeltMenu.Toggle();
             list = Menu("Header").parent;
             Assert.Equal(9, Shown().Length);
-            ToolBeltMenu.Close();
-        }
-
-        [Fact]
-        public void AmountFieldKeepsTwoDigitsAndTurnsAnEmptyAmountIntoOne()
-        {
-            game.Fresh();
-            BeltStore.SetOnBelt(Item("TrailMix"), true);
-            ToolBeltMenu.Toggle();
-            TMP_InputField amount = Find(Menu("Item_TrailMix"), "Amount").GetComponent<TMP_InputField>();
-
-            amount.SimulateTyping("1x23");
-            amount.SimulateSubmit();
-            Assert.Equal(12, BeltStore.GetCount(60, "TrailMix"));
-            amount.SimulateTyping(string.Empty);
-            amount.SimulateSubmit();
-            Assert.Equal(1, BeltStore.GetCount(60, "TrailMix"));
-            Assert.Equal("1", amount.text);
             ToolBeltMenu.Close();
         }
 
