@@ -341,6 +341,8 @@ namespace PEAK_Tool_Belt
             _hotkeyKeyLabel = null;
             _columnsDropdown = null;
             _search = null;
+            // The rebuilt search box starts empty, so the filter it mirrors does too.
+            _filter = string.Empty;
             _presetNameField = null;
             _presetDropLabel = null;
             _presetListGo = null;
@@ -827,6 +829,9 @@ namespace PEAK_Tool_Belt
                 bool owned = BeltStore.IsProtected(row.Item.Id, row.Item.PrefabName);
                 bool hostLocked = BeltStore.HostControls;
 
+                ToolBeltUi.SetToggleVisual(row.OnToggle, row.OnBelt);
+                ToolBeltUi.SetToggleVisual(row.ProtectedToggle, owned);
+
                 if (row.NameLabel != null)
                     row.NameLabel.color = row.OnBelt ? ToolBeltUi.Cream : ToolBeltUi.CreamDim;
 
@@ -1046,6 +1051,9 @@ namespace PEAK_Tool_Belt
             // stays.
             string id = _listenId;
             _listenId = null;
+            // The menu hotkey is polled later this frame, in GUIManager.LateUpdate, so the press
+            // that picked the key must not also toggle the menu there.
+            _toggleFrame = Time.frameCount;
 
             if (key != KeyCode.None)
                 SetKey(id, key);
