@@ -49,9 +49,7 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
         public Camera worldCamera { get; set; }
-        public float scaleFactor { get; set; } = 1f;
 
-        public bool isRootCanvas => rootCanvas == this;
 
         public Canvas rootCanvas
         {
@@ -89,8 +87,6 @@ namespace UnityEngine
             localPoint = new Vector2(screenPoint.x - p.x, screenPoint.y - p.y);
             return true;
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => rect.WorldRect.Contains(screenPoint);
     }
 
     public static class JsonUtility

@@ -16,17 +16,12 @@ namespace UnityEngine
         internal static readonly List<Object> PendingDestroy = new List<Object>();
         private static readonly HashSet<KeyCode> Device = new HashSet<KeyCode>();
 
-        /// <summary>Runs before each frame's Update; the game stand-in reads its own device keys here.</summary>
-        public static event Action BeforeUpdate;
-
         /// <summary>A key of the device goes down or up; the game sees it on the next frame.</summary>
         public static void SetKey(KeyCode key, bool down)
         {
             if (down) Device.Add(key);
             else Device.Remove(key);
         }
-
-        public static bool IsKeyDown(KeyCode key) => Device.Contains(key);
 
         public static void RunFrames(int count)
         {
@@ -49,15 +44,10 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
 
             Input.Down.Clear();
-            Input.Up.Clear();
             foreach (KeyCode k in Device)
                 if (!Input.Held.Contains(k)) Input.Down.Add(k);
-            foreach (KeyCode k in Input.Held)
-                if (!Device.Contains(k)) Input.Up.Add(k);
             Input.Held.Clear();
             Input.Held.UnionWith(Device);
-
-            BeforeUpdate?.Invoke();
 
             foreach (MonoBehaviour mb in Snapshot())
             {

@@ -95,7 +95,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
@@ -104,11 +103,8 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool anyKeyDown => Down.Count > 0;
     }
 }

@@ -103,22 +103,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object
-        {
-            var list = new List<T>();
-            foreach (Object o in Live.Values.OrderBy(x => x.GetInstanceID()))
-            {
-                GameObject go = o as GameObject ?? (o as Component)?.gameObject;
-                if (o is T match && go != null && !go.IsAsset && go.activeInHierarchy) list.Add(match);
-            }
-            return list.ToArray();
-        }
-    }
-
-    public enum FindObjectsSortMode
-    {
-        None,
-        InstanceID
     }
 
     public sealed class GameObject : Object
@@ -157,8 +141,6 @@ namespace UnityEngine
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
-        public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
 
         public bool activeInHierarchy
         {
@@ -220,12 +202,6 @@ namespace UnityEngine
             foreach (Component c in Components)
                 if (!c.Destroyed && type.IsInstanceOfType(c)) return c;
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
 
         public T[] GetComponents<T>() => Components.Where(c => !c.Destroyed).OfType<T>().ToArray();
@@ -303,10 +279,8 @@ namespace UnityEngine
             set { if (GameObjectRef != null) GameObjectRef.name = value; else base.name = value; }
         }
 
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -370,7 +344,6 @@ namespace UnityEngine
             foreach (Coroutine co in Routines.ToArray()) co.Stop();
         }
 
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class Coroutine
@@ -400,7 +373,6 @@ namespace UnityEngine
             switch (Waiting)
             {
                 case WaitForSeconds w: return Time.time >= WaitUntil;
-                case WaitForSecondsRealtime r: return Time.unscaledTime >= WaitUntil;
                 case Coroutine other: return other.Done;
                 default: return true;
             }
@@ -433,7 +405,6 @@ namespace UnityEngine
                 if (y is IEnumerator nested) { _stack.Push(nested); continue; }
                 Waiting = y;
                 if (y is WaitForSeconds w) WaitUntil = Time.time + w.Seconds;
-                if (y is WaitForSecondsRealtime r) WaitUntil = Time.unscaledTime + r.Seconds;
                 return;
             }
         }
@@ -447,13 +418,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSecondsRealtime(float time) { Seconds = time; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     /// <summary>Calls the Unity messages (Awake, OnEnable, Start, OnDisable, OnDestroy) by name, as the engine does.</summary>
     internal static class Lifecycle
@@ -579,8 +543,6 @@ namespace UnityEngine
         {
             var go = new GameObject(source.name, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
             go.SetActiveSilently(source.activeSelf);
-            go.layer = source.layer;
-            go.tag = source.tag;
             map[source] = go;
             go.transform.CopyFrom(source.transform);
             map[source.transform] = go.transform;

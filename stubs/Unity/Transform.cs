@@ -104,13 +104,6 @@ namespace UnityEngine
             return current;
         }
 
-        public bool IsChildOf(Transform other)
-        {
-            for (Transform t = this; t != null; t = t._parent)
-                if (ReferenceEquals(t, other)) return true;
-            return false;
-        }
-
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
     }
 
