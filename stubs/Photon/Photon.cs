@@ -116,16 +116,32 @@ namespace Photon.Pun
 
         public static void Destroy(GameObject target) => UnityEngine.Object.Destroy(target);
 
+        private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            MaxDepth = 16,
+            Converters = { new RuntimeTypeConverter() }
+        };
+
         internal static string ToJson(object value)
         {
             try
             {
-                return JsonSerializer.Serialize(value, value?.GetType() ?? typeof(object), new JsonSerializerOptions { IncludeFields = true, MaxDepth = 16 });
+                return JsonSerializer.Serialize(value, value?.GetType() ?? typeof(object), JsonOptions);
             }
             catch (Exception)
             {
                 return value?.ToString() ?? "null";
             }
+        }
+
+        /// <summary>Writes a value held under an abstract type with the fields of its own type.</summary>
+        private sealed class RuntimeTypeConverter : System.Text.Json.Serialization.JsonConverter<object>
+        {
+            public override bool CanConvert(Type typeToConvert) => typeToConvert.IsAbstract && typeToConvert.IsClass;
+            public override object Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) => throw new NotSupportedException();
+            public override void Write(Utf8JsonWriter writer, object value, JsonSerializerOptions options) =>
+                JsonSerializer.Serialize(writer, value, value.GetType(), options);
         }
 
         // ----- the host's side of the room (not Photon's API) -----
