@@ -15,8 +15,6 @@ namespace UnityEngine.EventSystems
 
         protected virtual void OnDisable() { }
 
-        protected virtual void OnDestroy() { }
-
         public virtual bool IsActive() => isActiveAndEnabled;
     }
 
@@ -88,32 +86,20 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-
-        public bool used { get; private set; }
-
-        public void Use() => used = true;
-
-        public void Reset() => used = false;
     }
 
     public class PointerEventData : BaseEventData
     {
         public enum InputButton
         {
-            Left = 0,
-            Right = 1,
-            Middle = 2
+            Left = 0
         }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public InputButton button { get; set; } = InputButton.Left;
-        public Vector2 position { get; set; }
         /// <summary>Pointer movement since the last event, in screen pixels.</summary>
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public int clickCount { get; set; }
-        public bool dragging { get; set; }
     }
 
     public interface IEventSystemHandler { }
@@ -133,11 +119,6 @@ namespace UnityEngine.EventSystems
         void OnPointerDown(PointerEventData eventData);
     }
 
-    public interface IPointerUpHandler : IEventSystemHandler
-    {
-        void OnPointerUp(PointerEventData eventData);
-    }
-
     public interface IPointerClickHandler : IEventSystemHandler
     {
         void OnPointerClick(PointerEventData eventData);
@@ -151,11 +132,6 @@ namespace UnityEngine.EventSystems
     public interface IDragHandler : IEventSystemHandler
     {
         void OnDrag(PointerEventData eventData);
-    }
-
-    public interface IEndDragHandler : IEventSystemHandler
-    {
-        void OnEndDrag(PointerEventData eventData);
     }
 
     public interface ISelectHandler : IEventSystemHandler
@@ -189,23 +165,8 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } =
             (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
 
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } =
-            (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
-
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } =
-            (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
-
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } =
             (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
-
-        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } =
-            (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
-
-        public static EventFunction<IDragHandler> dragHandler { get; } =
-            (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
-
-        public static EventFunction<IEndDragHandler> endDragHandler { get; } =
-            (h, d) => h.OnEndDrag(ValidateEventData<PointerEventData>(d));
 
         public static EventFunction<ISelectHandler> selectHandler { get; } =
             (h, d) => h.OnSelect(d);
@@ -243,18 +204,6 @@ namespace UnityEngine.EventSystems
             }
             return null;
         }
-
-        /// <summary>The nearest object, from root up through its parents, that can handle the event.</summary>
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            foreach (Transform t in GetEventChain(root))
-            {
-                if (CanHandleEvent<T>(t.gameObject)) return t.gameObject;
-            }
-            return null;
-        }
-
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => GetEventList<T>(go).Count > 0;
 
         private static List<Transform> GetEventChain(GameObject root)
         {

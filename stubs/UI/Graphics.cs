@@ -52,22 +52,11 @@ namespace UnityEngine.UI
         public enum Type
         {
             Simple,
-            Sliced,
-            Tiled,
-            Filled
+            Sliced
         }
-
-        private float _fillAmount = 1f;
 
         public Sprite sprite { get; set; }
         public Type type { get; set; } = Type.Simple;
-        public bool preserveAspect { get; set; }
-
-        public float fillAmount
-        {
-            get { return _fillAmount; }
-            set { _fillAmount = Mathf.Clamp01(value); }
-        }
     }
 
     public class RawImage : MaskableGraphic

@@ -41,11 +41,9 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained,
-            MinSize,
             PreferredSize
         }
 
-        public FitMode horizontalFit { get; set; } = FitMode.Unconstrained;
         public FitMode verticalFit { get; set; } = FitMode.Unconstrained;
     }
 
@@ -53,7 +51,6 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted,
             Elastic,
             Clamped
         }
@@ -78,8 +75,7 @@ namespace UnityEngine.UI
         public enum ScaleMode
         {
             ConstantPixelSize,
-            ScaleWithScreenSize,
-            ConstantPhysicalSize
+            ScaleWithScreenSize
         }
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;

@@ -14,8 +14,6 @@ namespace UnityEngine.UI
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
@@ -23,9 +21,7 @@ namespace UnityEngine.UI
             highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
             pressedColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 1f),
             selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
+            disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f)
         };
     }
 
@@ -34,9 +30,7 @@ namespace UnityEngine.UI
         public enum Transition
         {
             None,
-            ColorTint,
-            SpriteSwap,
-            Animation
+            ColorTint
         }
 
         private bool _interactable = true;

@@ -1,5 +1,5 @@
 // Stand-in for TextMesh Pro's input field (TMPro.TMP_InputField): text with onValueChanged,
-// focus (ActivateInputField / DeactivateInputField, onSelect / onDeselect / onEndEdit), and two
+// focus (ActivateInputField / DeactivateInputField, onEndEdit), and two
 // stand-in members the host uses for the keyboard: SimulateTyping (typed text obeys
 // characterLimit and the IntegerNumber content type) and SimulateSubmit (Enter). No caret, no
 // drawing: the text component shows the field's text, the placeholder shows while it is empty.
@@ -20,9 +20,7 @@ namespace TMPro
 
         public enum LineType
         {
-            SingleLine,
-            MultiLineSubmit,
-            MultiLineNewline
+            SingleLine
         }
 
         public class OnChangeEvent : UnityEvent<string>
@@ -35,11 +33,6 @@ namespace TMPro
             public SubmitEvent() { }
         }
 
-        public class SelectionEvent : UnityEvent<string>
-        {
-            public SelectionEvent() { }
-        }
-
         private string _text = string.Empty;
         private bool _allowInput;
         private TMP_Text _textComponent;
@@ -49,8 +42,6 @@ namespace TMPro
         private OnChangeEvent _onValueChanged = new OnChangeEvent();
         private SubmitEvent _onEndEdit = new SubmitEvent();
         private SubmitEvent _onSubmit = new SubmitEvent();
-        private SelectionEvent _onSelect = new SelectionEvent();
-        private SelectionEvent _onDeselect = new SelectionEvent();
 
         public OnChangeEvent onValueChanged
         {
@@ -68,18 +59,6 @@ namespace TMPro
         {
             get { return _onSubmit; }
             set { _onSubmit = value; }
-        }
-
-        public SelectionEvent onSelect
-        {
-            get { return _onSelect; }
-            set { _onSelect = value; }
-        }
-
-        public SelectionEvent onDeselect
-        {
-            get { return _onDeselect; }
-            set { _onDeselect = value; }
         }
 
         /// <summary>Setting it raises onValueChanged when the text changes.</summary>
@@ -126,9 +105,6 @@ namespace TMPro
             }
         }
 
-        /// <summary>True while the field takes keyboard input (between activation and deactivation).</summary>
-        public bool isFocused => _allowInput;
-
         /// <summary>
         /// Focuses the field when it is active and interactable (TMP does this on the next
         /// LateUpdate; the stand-in at once, with or without an event system) and makes it the
@@ -156,7 +132,6 @@ namespace TMPro
         public override void OnSelect(BaseEventData eventData)
         {
             base.OnSelect(eventData);
-            _onSelect.Invoke(_text);
             ActivateInputField();
         }
 
@@ -164,7 +139,6 @@ namespace TMPro
         {
             DeactivateInputField();
             base.OnDeselect(eventData);
-            _onDeselect.Invoke(_text);
         }
 
         /// <summary>A left click selects and focuses the field.</summary>

@@ -11,40 +11,19 @@ namespace TMPro
     public enum FontStyles
     {
         Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4,
-        LowerCase = 8,
-        UpperCase = 16,
-        SmallCaps = 32,
-        Strikethrough = 64,
-        Superscript = 128,
-        Subscript = 256,
-        Highlight = 512
+        Italic = 2
     }
 
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
         Left = 513,
-        Center = 514,
-        Right = 516,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028
+        Center = 514
     }
 
     public enum TextOverflowModes
     {
-        Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
-        ScrollRect = 4,
-        Page = 5,
-        Linked = 6
+        Overflow = 0
     }
 
     public class TMP_FontAsset : UnityEngine.Object
