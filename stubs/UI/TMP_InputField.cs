@@ -35,31 +35,11 @@ namespace TMPro
 
         private string _text = string.Empty;
         private bool _allowInput;
-        private TMP_Text _textComponent;
-        private Graphic _placeholder;
         private TMP_FontAsset _fontAsset;
 
-        private OnChangeEvent _onValueChanged = new OnChangeEvent();
-        private SubmitEvent _onEndEdit = new SubmitEvent();
-        private SubmitEvent _onSubmit = new SubmitEvent();
-
-        public OnChangeEvent onValueChanged
-        {
-            get { return _onValueChanged; }
-            set { _onValueChanged = value; }
-        }
-
-        public SubmitEvent onEndEdit
-        {
-            get { return _onEndEdit; }
-            set { _onEndEdit = value; }
-        }
-
-        public SubmitEvent onSubmit
-        {
-            get { return _onSubmit; }
-            set { _onSubmit = value; }
-        }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
 
         /// <summary>Setting it raises onValueChanged when the text changes.</summary>
         public string text
@@ -81,17 +61,8 @@ namespace TMPro
         public Color selectionColor { get; set; } = new Color(0.6588235f, 0.8078431f, 1f, 0.7529412f);
         public RectTransform textViewport { get; set; }
 
-        public TMP_Text textComponent
-        {
-            get { return _textComponent; }
-            set { _textComponent = value; }
-        }
-
-        public Graphic placeholder
-        {
-            get { return _placeholder; }
-            set { _placeholder = value; }
-        }
+        public TMP_Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
 
         /// <summary>Setting it puts the font on the text component and a TMP placeholder.</summary>
         public TMP_FontAsset fontAsset
@@ -100,8 +71,8 @@ namespace TMPro
             set
             {
                 _fontAsset = value;
-                if (_textComponent != null) _textComponent.font = value;
-                if (_placeholder is TMP_Text placeholderText) placeholderText.font = value;
+                if (textComponent != null) textComponent.font = value;
+                if (placeholder is TMP_Text placeholderText) placeholderText.font = value;
             }
         }
 
@@ -113,7 +84,7 @@ namespace TMPro
         /// </summary>
         public void ActivateInputField()
         {
-            if (_textComponent == null || !IsActive() || !IsInteractable()) return;
+            if (textComponent == null || !IsActive() || !IsInteractable()) return;
             if (_allowInput) return;
             _allowInput = true;
             EventSystem es = EventSystem.current;
@@ -126,7 +97,7 @@ namespace TMPro
         {
             if (!_allowInput) return;
             _allowInput = false;
-            if (_textComponent != null && IsInteractable()) _onEndEdit.Invoke(_text);
+            if (textComponent != null && IsInteractable()) onEndEdit.Invoke(_text);
         }
 
         public override void OnSelect(BaseEventData eventData)
@@ -194,7 +165,7 @@ namespace TMPro
             Select();
             ActivateInputField();
             if (!_allowInput) return;
-            _onSubmit.Invoke(_text);
+            onSubmit.Invoke(_text);
             DeactivateInputField();
         }
 
@@ -212,13 +183,13 @@ namespace TMPro
             if (_text == value) return;
             _text = value;
             UpdateLabel();
-            if (sendCallback) _onValueChanged.Invoke(_text);
+            if (sendCallback) onValueChanged.Invoke(_text);
         }
 
         private void UpdateLabel()
         {
-            if (_textComponent != null) _textComponent.text = _text;
-            if (_placeholder != null) _placeholder.enabled = string.IsNullOrEmpty(_text);
+            if (textComponent != null) textComponent.text = _text;
+            if (placeholder != null) placeholder.enabled = string.IsNullOrEmpty(_text);
         }
 
         protected override void OnEnable()

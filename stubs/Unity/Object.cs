@@ -525,17 +525,8 @@ namespace UnityEngine
                 if (pair.Key is Component src && !(src is Transform)) CopyFields(src, (Component)pair.Value, map);
             LastMap = map;
             copy.transform.SetParent(parent, worldPositionStays);
-            if (parent == null) copy.SceneHandle = SceneManagement.SceneManager.ActiveHandle;
-            if (copy.activeInHierarchy)
-            {
-                var behaviours = copy.GetComponentsInChildren<MonoBehaviour>(true);
-                foreach (MonoBehaviour mb in behaviours) Engine.Behaviours.Add(mb);
-                Lifecycle.ActiveChanged(copy.transform, true);
-            }
-            else
-            {
-                foreach (MonoBehaviour mb in copy.GetComponentsInChildren<MonoBehaviour>(true)) Engine.Behaviours.Add(mb);
-            }
+            Engine.Behaviours.AddRange(copy.GetComponentsInChildren<MonoBehaviour>(true));
+            if (copy.activeInHierarchy) Lifecycle.ActiveChanged(copy.transform, true);
             return copy;
         }
 
