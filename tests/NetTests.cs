@@ -56,13 +56,13 @@ namespace PEAK_Tool_Belt.Tests
             PhotonNetwork.JoinRoom(true);
             Assert.True(Plugin.CanUseBelt());
             PhotonNetwork.JoinRoom(false);
-            Receive(1, "other.mod", 2, new[] { 32 });
-            Receive(1, Plugin.EventMagic, 1, new[] { 32 });
-            Receive(2, Plugin.EventMagic, 2, new[] { 32 });
+            Receive(1, "other.mod", 2);
+            Receive(1, Plugin.EventMagic, 1);
+            Receive(2, Plugin.EventMagic, 2);
             Assert.False(BeltStore.HostControls);
             Assert.False(Plugin.CanUseBelt());
 
-            Receive(1, Plugin.EventMagic, 2, new[] { 32 });
+            Receive(1, Plugin.EventMagic, 2);
             Assert.True(BeltStore.HostControls);
             Assert.True(Plugin.CanUseBelt());
             Assert.Equal(1, ToolBeltItems.VisibleCount);
@@ -100,7 +100,7 @@ namespace PEAK_Tool_Belt.Tests
             PhotonNetwork.LeaveRoom();
         }
 
-        private static void Receive(int sender, string mod, int version, int[] ids) =>
-            PhotonNetwork.Receive(sender, 165, new object[] { mod, version, (byte)1, ids, new[] { false }, new[] { "Flare" }, new[] { 3 } });
+        private static void Receive(int sender, string mod, int version) =>
+            PhotonNetwork.Receive(sender, 165, new object[] { mod, version, (byte)1, new[] { 32 }, new[] { false }, new[] { "Flare" }, new[] { 3 } });
     }
 }
