@@ -87,6 +87,12 @@ internal static class Program
             case "click":
                 Send(rest, ExecuteEvents.pointerClickHandler);
                 break;
+            case "drag":
+                Send(parts[1], ExecuteEvents.pointerDownHandler);
+                Send(parts[1], ExecuteEvents.beginDragHandler);
+                Send(parts[1], ExecuteEvents.dragHandler, new Vector2(float.Parse(parts[2], CultureInfo.InvariantCulture), float.Parse(parts[3], CultureInfo.InvariantCulture)));
+                Console.WriteLine(parts[1] + " at " + (Vector2)Find(parts[1]).transform.position);
+                break;
             case "type":
                 Field(parts[1]).SimulateTyping(parts.Length > 2 ? line.Substring(line.IndexOf(parts[1], StringComparison.Ordinal) + parts[1].Length + 1) : string.Empty);
                 break;
@@ -138,10 +144,10 @@ internal static class Program
 
     private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
-    private static void Send<T>(string path, ExecuteEvents.EventFunction<T> handler) where T : IEventSystemHandler
+    private static void Send<T>(string path, ExecuteEvents.EventFunction<T> handler, Vector2 delta = default) where T : IEventSystemHandler
     {
         GameObject target = Find(path);
-        if (ExecuteEvents.ExecuteHierarchy(target, new PointerEventData(EventSystem.current), handler) == null)
+        if (ExecuteEvents.ExecuteHierarchy(target, new PointerEventData(EventSystem.current) { delta = delta }, handler) == null)
             Console.WriteLine("! nothing at " + path + " takes that");
     }
 

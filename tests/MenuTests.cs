@@ -39,10 +39,12 @@ namespace PEAK_Tool_Belt.Tests
         public void MenuHotkeyOpensAMenuThatHoldsTheGameAndEscOrCloseShutsIt()
         {
             using var host = new Host();
-            List<string> screens = Screens(host.Run("scene Airport", "down T", "frames 2", "enter ToolBeltSlot_0", "up T", "frames 2",
-                "press LeftControl J", "down T", "frames 3", "press Alpha2", "press Q", "up T", "screen", "inventory",
-                "press Escape", "screen", "press RightControl J", "click Btn_Close", "screen"));
+            string log = host.Run("scene Airport", "down T", "frames 2", "enter ToolBeltSlot_0", "up T", "frames 2",
+                "press LeftControl J", "drag TitleBar 40 -25", "down T", "frames 3", "press Alpha2", "press Q", "up T", "screen", "inventory",
+                "press Escape", "screen", "press RightControl J", "click Btn_Close", "screen");
+            List<string> screens = Screens(log);
 
+            Assert.Contains("TitleBar at (1000.00, 515.00)", log);
             string open = screens[0];
             foreach (string shown in new[] { "TitleBar/Title: \"PEAK Tool Belt\"", "Panel/Help: \"Check items onto the belt.",
                                              "Toggle_Show_Tool_Belt_on_the_pause_menu: [ ]", "Btn_J/Text: \"J\"",

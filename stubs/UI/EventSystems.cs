@@ -168,6 +168,15 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } =
             (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
 
+        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } =
+            (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
+
+        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } =
+            (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
+
+        public static EventFunction<IDragHandler> dragHandler { get; } =
+            (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
+
         public static EventFunction<ISelectHandler> selectHandler { get; } =
             (h, d) => h.OnSelect(d);
 

@@ -42,6 +42,7 @@ namespace UnityEngine
         public static Camera main => FindFirstObjectByType<Camera>();
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
