@@ -1,10 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Xunit;
 
 namespace PEAK_Tool_Belt.Tests
 {
-    /// <summary>Runs the example host as its own process (a fresh game start) on a game folder and a script.</summary>
+    /// <summary>Runs the example host as its own process (a fresh game start) on a game folder and a script; fails on a "! " line.</summary>
     internal sealed class Host : IDisposable
     {
         public Host()
@@ -33,6 +34,8 @@ namespace PEAK_Tool_Belt.Tests
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
             process.WaitForExit();
+            // A "! " line is a command that found nothing or threw: no step may pass unseen.
+            Assert.DoesNotContain("\n! ", "\n" + output);
             return output;
         }
 

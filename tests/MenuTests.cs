@@ -41,7 +41,7 @@ namespace PEAK_Tool_Belt.Tests
             using var host = new Host();
             string log = host.Run("scene Airport", "down T", "frames 2", "enter ToolBeltSlot_0", "up T", "frames 2",
                 "press LeftControl J", "drag TitleBar 40 -25", "down T", "frames 3", "press Alpha2", "press Q", "up T", "screen", "inventory",
-                "press Escape", "screen", "press RightControl J", "click Btn_Close", "screen");
+                "press Escape", "screen", "press RightControl J", "screen", "click Btn_Close", "screen");
             List<string> screens = Screens(log);
 
             Assert.Contains("TitleBar at (1000.00, 515.00)", log);
@@ -58,8 +58,9 @@ namespace PEAK_Tool_Belt.Tests
             Assert.DoesNotContain("Resume", screens[1]);
             Assert.Contains("cursor: locked, hidden", screens[1]);
             Assert.True(File.Exists(Path.Combine(host.Presets, "default.json")));
-            Assert.DoesNotContain("TitleBar", screens[2]);
-            Assert.Contains("cursor: locked, hidden", screens[2]);
+            Assert.Contains("TitleBar", screens[2]);
+            Assert.DoesNotContain("TitleBar", screens[3]);
+            Assert.Contains("cursor: locked, hidden", screens[3]);
         }
 
         [Fact]
@@ -114,11 +115,13 @@ namespace PEAK_Tool_Belt.Tests
         {
             using var host = new Host();
             List<string> screens = Screens(host.Run("scene Airport", "press LeftControl J", "click Toggle_Show_Tool_Belt_on_the_pause_menu",
-                "press Escape", "press Escape", "screen", "click PTB_PauseToolBelt", "click Toggle_Show_Tool_Belt_on_the_pause_menu",
+                "press Escape", "press Escape", "screen"));
+            Assert.Contains("ShowPauseMenuButton = true", File.ReadAllText(host.CfgFile));
+            screens.AddRange(Screens(host.Run("scene Airport", "press Escape", "click PTB_PauseToolBelt", "click Toggle_Show_Tool_Belt_on_the_pause_menu",
                 "click Btn_Left_Ctrl", "click Btn_Left_Alt", "click Btn_J", "press Mouse0", "screen", "press Escape", "screen",
                 "click Btn_J", "press K", "click Btn_T", "press G", "click Btn_5", "click Options/Btn_3", "screen",
                 "press Escape", "press Escape", "screen", "press Escape", "press LeftControl K", "screen", "press LeftAlt K", "screen",
-                "press Escape", "down G", "frames 2", "screen"));
+                "press Escape", "down G", "frames 2", "screen", "up G", "press LeftAlt K", "click Toggle_Require_menu_modifier__Ctrl_J_")));
 
             Assert.Contains("PTB_PauseToolBelt/Text: \"Tool Belt\"", screens[0]);
             Assert.Contains("Btn_J/Text: \"Press a key...\"", screens[1]);
@@ -133,9 +136,9 @@ namespace PEAK_Tool_Belt.Tests
             Assert.Contains("ToolBeltSlot_3", screens[7]);
 
             string log = host.Run("quit");
-            Assert.Contains("Open the menu with Left Alt + K.", log);
+            Assert.Contains("Open the menu with K.", log);
             string cfg = File.ReadAllText(host.CfgFile);
-            foreach (string key in new[] { "OpenToolBelt = G", "MenuKey = K", "MenuModifier = LeftAlt", "ShowPauseMenuButton = false", "Columns = 3" })
+            foreach (string key in new[] { "OpenToolBelt = G", "MenuKey = K", "MenuModifier = LeftAlt", "ShowPauseMenuButton = false", "RequireMenuModifier = false", "Columns = 3" })
                 Assert.Contains(key, cfg);
         }
 

@@ -19,7 +19,7 @@ namespace PEAK_Tool_Belt.Tests
         public void MasterSendsItsListAndClientUsesTheHostListOnlyOnceItAnswers()
         {
             using var host = new Host();
-            string log = host.Run("scene Airport", "join master", "newplayer", "wait 0.6", "recv 2 165 " + Request,
+            string log = host.Run("scene Airport", "join master", "newplayer", "wait 0.4", "screen", "wait 0.2", "recv 2 165 " + Request,
                 "press LeftControl J", "click Item_Flare/CheckBox", "click Item_Lantern/CheckBox", "wait 0.3", "press Escape", "leave",
                 "join client", "down T", "frames 3", "up T", "wait 2.1",
                 "recv 3 165 [\"telvedex.PEAK_Tool_Belt\",2,1,[60],[false],[\"TrailMix\"],[3]]",
@@ -30,8 +30,11 @@ namespace PEAK_Tool_Belt.Tests
             string defaults = "[\"telvedex.PEAK_Tool_Belt\",2,1,[14,15,23,34],[true,true,true,true],[\"Binoculars\",\"Bugle\",\"Compass\",\"Guidebook\"],[1,1,1,1]]";
             // On joining, 0.5 s after a player joins, and in answer to a request.
             Assert.Equal(3, Regex.Matches(log, Regex.Escape("[net] event 165 to Others: " + defaults)).Count);
-            // After two quick edits, and again when the client becomes master.
+            // Only the send on joining comes before 0.5 s have passed since the player joined.
+            Assert.Single(Regex.Matches(log.Substring(0, log.IndexOf("cursor: ")), Regex.Escape("[net] event 165")));
+            // After two quick edits (none after the first alone), and again when the client becomes master.
             Assert.Equal(2, Regex.Matches(log, Regex.Escape("[net] event 165 to Others: [\"telvedex.PEAK_Tool_Belt\",2,1,[14,15,23,32,34,42]")).Count);
+            Assert.Equal(5, Regex.Matches(log, Regex.Escape("[net] event 165 to Others")).Count);
             // The client asks on joining and again after 2 s; its belt stays shut until the master answers.
             string client = log.Substring(log.IndexOf("to MasterClient", System.StringComparison.Ordinal));
             Assert.StartsWith("to MasterClient: " + Request + "\n[net] event 165 to MasterClient: " + Request + "\n[Info   :PEAK Tool Belt] Host tool belt config applied.", client);
