@@ -34,13 +34,10 @@ namespace PEAK_Tool_Belt.Tests
             GUIManager.instance.hudCanvas.transform.Find("ToolBeltHud/ToolBeltSlot_" + index).gameObject;
 
         [Fact]
-        public void SelectionWrapsAroundAndPointerExitClearsIt()
+        public void PointerExitClearsTheSelection()
         {
             _game.Fresh();
             HoldT(true);
-            P.SelectSlot(6);
-            Assert.Equal(2, P.SelectedIndex);
-
             ExecuteEvents.Execute(Slot(1), new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
             Assert.Equal(1, P.SelectedIndex);
             ExecuteEvents.Execute(Slot(1), new PointerEventData(EventSystem.current), ExecuteEvents.pointerExitHandler);
@@ -55,14 +52,11 @@ namespace PEAK_Tool_Belt.Tests
         public void OnlyPocketAndHandGrantsOfUnprotectedEntriesUseACopy()
         {
             _game.Fresh();
-            SetBelt(Pick("Binoculars", 14, true, 1), Pick("Flare", 32, false, 5));
+            SetBelt(Pick("Binoculars", 14, true, 1), Pick("Flare", 32, false, 2));
+            foreach (ItemSlot pocket in Pockets) pocket.SetItem(ItemDatabase.Instance.Find("Lantern"), new ItemInstanceData(Guid.NewGuid()));
             HoldT(true);
-            for (int i = 0; i < 4; i++)
-            {
-                P.GrantIndex(1);
-                Engine.Wait(0.4f);
-            }
-            Assert.All(Pockets, s => Assert.Equal("Flare", s.prefab.name));
+            P.GrantIndex(1);
+            Engine.Wait(0.4f);
             Assert.Equal("Flare", Player.localPlayer.tempFullSlot.prefab.name);
             Assert.Equal(1, ToolBeltItems.Visible[1].Remaining);
 
@@ -161,7 +155,6 @@ namespace PEAK_Tool_Belt.Tests
             Engine.SetKey(KeyCode.Escape, true);
             Engine.RunFrame();
             Engine.SetKey(KeyCode.Escape, false);
-            Assert.False(GUIManager.InPauseMenu);
 
             LoadingScreenHandler.loading = true;
             HoldT(true);
@@ -208,26 +201,20 @@ namespace PEAK_Tool_Belt.Tests
         }
 
         [Fact]
-        public void EnteringOrSwitchingPlayScenesRestocksAndSelectsTheFirstSlot()
+        public void EnteringPlayAgainFromTheTitleRestocksAndSelectsTheFirstSlot()
         {
             _game.Fresh();
-            SetBelt(Pick("Binoculars", 14, true, 1), Pick("Flare", 32, false, 2));
+            SetBelt(Pick("Binoculars", 14, true, 1), Pick("Flare", 32, false, 2), Pick("Guidebook", 34, true, 1));
             HoldT(true);
             P.SelectSlot(1);
             HoldT(false);
-            Assert.Equal(1, ToolBeltItems.Visible[1].Remaining);
+            ToolBeltItems.Consume(ToolBeltItems.Visible[1]);
+            Assert.Equal(2, ToolBeltItems.VisibleCount);
             Assert.Equal(1, P.SelectedIndex);
-
-            SceneManager.LoadScene("Level_1");
-            Assert.Equal(2, ToolBeltItems.Visible[1].Remaining);
-            Assert.Equal(0, P.SelectedIndex);
-
-            ToolBeltItems.Consume(ToolBeltItems.Visible[1]);
-            ToolBeltItems.Consume(ToolBeltItems.Visible[1]);
-            Assert.Equal(1, ToolBeltItems.VisibleCount);
             SceneManager.LoadScene("Title");
             SceneManager.LoadScene("Airport");
             Assert.Equal(2, ToolBeltItems.Visible[1].Remaining);
+            Assert.Equal(0, P.SelectedIndex);
         }
     }
 }

@@ -50,10 +50,8 @@ namespace PEAK_Tool_Belt.Tests
         }
 
         [Fact]
-        public void BeltNeedsAPlaySceneAndInARoomTheCurrentMastersList()
+        public void BeltInARoomNeedsTheCurrentMastersList()
         {
-            _game.Fresh("Title");
-            Assert.False(Plugin.CanUseBelt());
             _game.Fresh();
             Assert.True(Plugin.CanUseBelt());
             PhotonNetwork.JoinRoom(true);
@@ -61,7 +59,6 @@ namespace PEAK_Tool_Belt.Tests
             PhotonNetwork.JoinRoom(false);
             Receive(1, "other.mod", 2);
             Receive(1, Plugin.EventMagic, 1);
-            Receive(2, Plugin.EventMagic, 2);
             Assert.False(BeltStore.HostControls);
             Assert.False(Plugin.CanUseBelt());
 

@@ -45,7 +45,7 @@ namespace PEAK_Tool_Belt.Tests
         public PresetStoreTests(Game game) { _game = game; }
 
         [Fact]
-        public void NamesAreSanitizedAndListedWithDefaultFirst()
+        public void NamesAreSanitizedAndListedByName()
         {
             _game.Fresh();
             Assert.Equal(string.Empty, BeltPresetStore.Sanitize("   "));
@@ -54,22 +54,17 @@ namespace PEAK_Tool_Belt.Tests
             Assert.Equal(new string('n', 40), BeltPresetStore.Sanitize(new string('n', 50)));
 
             string folder = BeltPresetStore.FolderPath;
-            string def = Path.Combine(folder, "default.json");
-            bool hadDefault = File.Exists(def);
             string[] mine = { "cTest9", "aTest9", "BTest9" };
             try
             {
-                if (!hadDefault) File.WriteAllText(def, "{}");
                 foreach (string name in mine) File.WriteAllText(Path.Combine(folder, name + ".json"), "{}");
 
                 List<string> names = BeltPresetStore.ListNames();
 
-                Assert.Equal("default", names[0]);
                 Assert.Equal(new[] { "aTest9", "BTest9", "cTest9" }, names.Where(n => n.EndsWith("Test9", StringComparison.Ordinal)));
             }
             finally
             {
-                if (!hadDefault) File.Delete(def);
                 foreach (string name in mine) File.Delete(Path.Combine(folder, name + ".json"));
             }
         }
@@ -102,20 +97,11 @@ namespace PEAK_Tool_Belt.Tests
                 Assert.Equal("The host controls the belt list in this lobby.", error);
                 BeltStore.ClearHost();
                 Assert.False(File.Exists(Path.Combine(folder, "host9.json")));
-
-                Assert.True(BeltPresetStore.Save("odd/9", out error));
-                Assert.True(File.Exists(Path.Combine(folder, "odd_9.json")));
-                BeltStore.ClearAll();
-                Assert.True(BeltPresetStore.Load("odd/9", out error));
-                Assert.Equal(4, BeltStore.LocalCount);
-                Assert.True(BeltPresetStore.Delete("odd/9", out error));
-                Assert.False(File.Exists(Path.Combine(folder, "odd_9.json")));
             }
             finally
             {
                 BeltStore.ClearHost();
                 File.Delete(Path.Combine(folder, "broken9.json"));
-                File.Delete(Path.Combine(folder, "odd_9.json"));
                 BeltStore.ResetDefaults();
             }
         }

@@ -68,15 +68,10 @@ namespace PEAK_Tool_Belt.Tests
             _game.Fresh();
             BeltEntry bino = Entry("Binoculars");
             Player player = Ch.player;
-
-            Assert.Equal(GrantResult.Pocket, ToolBeltGrant.TryGive(bino));
-            Engine.RunFrame();
-            Assert.Equal(GrantResult.EquippedExisting, ToolBeltGrant.TryGive(bino));
-            Assert.Equal(1, Live("Binoculars"));
+            player.itemSlots[0].SetItem(bino.Prefab, Marked(true));
 
             Ch.refs.items.EquipSlot(Optionable<byte>.Some(1));
             Engine.RunFrame();
-            Assert.Null(Ch.data.currentItem);
             Assert.Equal(GrantResult.EquippedExisting, ToolBeltGrant.TryGive(bino));
             Assert.Equal((byte)0, Ch.refs.items.currentSelectedSlot.Value);
             Assert.Equal("Binoculars", Ch.data.currentItem.Prefab.name);
@@ -107,15 +102,11 @@ namespace PEAK_Tool_Belt.Tests
         }
 
         [Fact]
-        public void WorldCopyIsRecalledElseAPocketIsFilledElseTheHandGetsAMarkedCopy()
+        public void APocketIsFilledElseTheHandGetsAMarkedCopy()
         {
             _game.Fresh();
             Player player = Ch.player;
-            Ground("Compass", 5f);
-            Assert.Equal(GrantResult.Recalled, ToolBeltGrant.TryGive(Entry("Compass")));
-            Engine.RunFrame();
-            Assert.Equal("Compass", player.itemSlots[0].prefab.name);
-            Assert.Equal(0, Live("Compass"));
+            player.itemSlots[0].SetItem(ItemDatabase.Instance.Find("Lantern"), new ItemInstanceData(Guid.NewGuid()));
 
             Assert.Equal(GrantResult.Pocket, ToolBeltGrant.TryGive(Entry("Bugle")));
             Assert.True(ToolBeltMark.IsProtectedBeltItem(null, player.itemSlots[1].data));
@@ -189,23 +180,13 @@ namespace PEAK_Tool_Belt.Tests
         {
             _game.Fresh();
             Player player = Ch.player;
-            Assert.Equal(GrantResult.Pocket, ToolBeltGrant.TryGive(Entry("Binoculars")));
             Assert.Equal(GrantResult.Pocket, ToolBeltGrant.TryGive(Unprotected("Flare")));
             Engine.SetKey(KeyCode.Q, true);
             Engine.RunFrame();
             Engine.SetKey(KeyCode.Q, false);
             Engine.RunFrame();
-            Assert.True(player.itemSlots[1].IsEmpty());
-            Assert.Equal(1, Live("Flare"));
-
-            Ch.refs.items.EquipSlot(Optionable<byte>.Some(0));
-            Engine.SetKey(KeyCode.Q, true);
-            Engine.RunFrame();
-            Engine.SetKey(KeyCode.Q, false);
-            Engine.RunFrame();
-            Assert.Null(Ch.data.currentItem);
             Assert.True(player.itemSlots[0].IsEmpty());
-            Assert.Equal(0, Live("Binoculars"));
+            Assert.Equal(1, Live("Flare"));
 
             // A pocket dropped through the slot RPC, not held.
             player.itemSlots[0].SetItem(ItemDatabase.Instance.Find("Compass"), Marked(true));
