@@ -29,8 +29,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public static class Paths
@@ -48,12 +47,10 @@ namespace BepInEx
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             if (meta == null) throw new InvalidOperationException("A plugin class needs [BepInPlugin].");
-            Info = meta;
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), meta);
         }
 
-        public BepInPlugin Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }

@@ -6,12 +6,9 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        Fatal,
         Error,
         Warning,
-        Message,
-        Info,
-        Debug
+        Info
     }
 
     public sealed class ManualLogSource
@@ -21,12 +18,9 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void Log(LogLevel level, object data) => Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger

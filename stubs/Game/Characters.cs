@@ -1,6 +1,7 @@
 // Stand-in for the game's characters (global namespace): Character with its data and refs,
 // Player with three pockets, a backpack slot and a temporary slot, CharacterItems (equip, spawn in
-// hand, drop). Keys 1-3 equip a pocket and Q drops the held item while CanDoInput() allows.
+// hand, drop) and CharacterAfflictions (UpdateWeight keeps no weight). Keys 1-3 equip a pocket and Q
+// drops the held item while CanDoInput() allows.
 // Written from the plugin's calls; patched methods carry NoInlining.
 using System;
 using System.Runtime.CompilerServices;
@@ -18,15 +19,8 @@ public class CharacterData
 
 public class CharacterAfflictions : MonoBehaviour
 {
-    public float weight;
-
     public void UpdateWeight()
     {
-        Character character = GetComponent<Character>();
-        weight = 0f;
-        if (character == null || character.player == null) return;
-        foreach (ItemSlot slot in character.player.itemSlots)
-            if (!slot.IsEmpty()) weight += 1f;
     }
 }
 

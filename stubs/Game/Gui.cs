@@ -6,10 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class LocalizedText : MonoBehaviour
-{
-    public string index;
-}
+public class LocalizedText : MonoBehaviour { }
 
 public static class LoadingScreenHandler
 {

@@ -13,8 +13,6 @@ using Zorro.Core.Serizalization;
 
 public enum DataEntryKey : byte
 {
-    None = 0,
-    ItemUses = 1,
     Backpack = 7
 }
 
@@ -66,15 +64,12 @@ public static class ItemInstanceDataHandler
     private static readonly Dictionary<Guid, ItemInstanceData> All = new Dictionary<Guid, ItemInstanceData>();
 
     public static void AddInstanceData(ItemInstanceData instanceData) => All[instanceData.guid] = instanceData;
-
-    public static bool TryGetInstanceData(Guid guid, out ItemInstanceData instanceData) => All.TryGetValue(guid, out instanceData);
 }
 
 public enum ItemState : byte
 {
     Ground,
-    Held,
-    InBackpack
+    Held
 }
 
 [Serializable]

@@ -24,7 +24,7 @@ public static class GameWorld
         SceneManager.LoadScene("Title");
     }
 
-    public static bool IsPlayScene(string name) =>
+    private static bool IsPlayScene(string name) =>
         name == "Airport" || name.StartsWith("Level_", StringComparison.Ordinal);
 
     private static void Build(Scene scene)
@@ -114,7 +114,7 @@ public static class GameWorld
         Button button = go.AddComponent<Button>();
         button.targetGraphic = go.GetComponent<Image>();
         TextMeshProUGUI text = Text(go.transform, "Text", label);
-        text.gameObject.AddComponent<LocalizedText>().index = label.ToUpperInvariant();
+        text.gameObject.AddComponent<LocalizedText>();
         return button;
     }
 

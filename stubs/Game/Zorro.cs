@@ -39,7 +39,6 @@ namespace Zorro.Core
             }
         }
 
-        public static Optionable<T> None => default;
         public static Optionable<T> Some(T value) => new Optionable<T>(value, true);
         public override string ToString() => IsSome ? "Some(" + _value + ")" : "None";
     }

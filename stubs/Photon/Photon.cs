@@ -21,9 +21,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -34,7 +32,6 @@ namespace Photon.Realtime
         internal Player(int actorNumber) { ActorNumber = actorNumber; }
 
         public int ActorNumber { get; }
-        public string NickName => "Player " + ActorNumber;
         public bool IsLocal => Pun.PhotonNetwork.LocalPlayer == this;
         public bool IsMasterClient => Pun.PhotonNetwork.MasterClient == this;
         public override string ToString() => "#" + ActorNumber;
@@ -50,7 +47,6 @@ namespace Photon.Realtime
     public class RaiseEventOptions
     {
         public ReceiverGroup Receivers;
-        public int[] TargetActors;
     }
 
     public interface IOnEventCallback
@@ -67,7 +63,6 @@ namespace Photon.Realtime
     public interface IInRoomCallbacks
     {
         void OnPlayerEnteredRoom(Player newPlayer);
-        void OnPlayerLeftRoom(Player otherPlayer);
         void OnMasterClientSwitched(Player newMasterClient);
     }
 }
@@ -76,11 +71,8 @@ namespace Photon.Pun
 {
     public enum RpcTarget
     {
-        All,
         Others,
-        MasterClient,
-        AllBuffered,
-        OthersBuffered
+        MasterClient
     }
 
     public static class PhotonNetwork
@@ -94,7 +86,6 @@ namespace Photon.Pun
         public static bool IsMasterClient => InRoom && _master == _local;
         public static Photon.Realtime.Player LocalPlayer => _local;
         public static Photon.Realtime.Player MasterClient => InRoom ? _master : null;
-        public static Photon.Realtime.Player[] PlayerList => Players.ToArray();
 
         public static void AddCallbackTarget(object target)
         {
@@ -248,7 +239,6 @@ namespace Photon.Pun
         public virtual void OnJoinedRoom() { }
         public virtual void OnLeftRoom() { }
         public virtual void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer) { }
-        public virtual void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer) { }
         public virtual void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient) { }
     }
 }

@@ -27,17 +27,7 @@ namespace UnityEngine.EventSystems
         private BaseEventData _dummyData;
 
         /// <summary>The first enabled event system, or null when none is enabled.</summary>
-        public static EventSystem current
-        {
-            get { return Systems.Count > 0 ? Systems[0] : null; }
-            set
-            {
-                int index = Systems.IndexOf(value);
-                if (index <= 0) return;
-                Systems.RemoveAt(index);
-                Systems.Insert(0, value);
-            }
-        }
+        public static EventSystem current => Systems.Count > 0 ? Systems[0] : null;
 
         public GameObject currentSelectedGameObject => _currentSelected;
 

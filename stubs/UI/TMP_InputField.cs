@@ -18,11 +18,6 @@ namespace TMPro
             IntegerNumber = 2
         }
 
-        public enum LineType
-        {
-            SingleLine
-        }
-
         public class OnChangeEvent : UnityEvent<string>
         {
             public OnChangeEvent() { }
@@ -53,7 +48,6 @@ namespace TMPro
         /// <summary>0 means no limit; applies to typed text.</summary>
         public int characterLimit { get; set; }
         public ContentType contentType { get; set; } = ContentType.Standard;
-        public LineType lineType { get; set; } = LineType.SingleLine;
         public bool onFocusSelectAll { get; set; } = true;
         public bool restoreOriginalTextOnEscape { get; set; } = true;
         public Color caretColor { get; set; } = new Color(0.1960784f, 0.1960784f, 0.1960784f, 1f);
@@ -171,7 +165,7 @@ namespace TMPro
 
         private bool IsValidChar(string before, char c)
         {
-            if (lineType == LineType.SingleLine && (c == '\n' || c == '\r')) return false;
+            if (c == '\n' || c == '\r') return false;
             if (contentType != ContentType.IntegerNumber) return true;
             if (c >= '0' && c <= '9') return true;
             return c == '-' && before.Length == 0;

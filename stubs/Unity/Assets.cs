@@ -1,5 +1,6 @@
 // Stand-in for Unity's assets and screen-space helpers (UnityEngine): textures, sprites, camera,
-// canvas, JsonUtility (handing on to System.Text.Json with fields) and Resources.
+// canvas, CanvasRenderer, RectTransformUtility, JsonUtility.FromJson (handing on to System.Text.Json
+// with fields) and Resources.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -27,14 +28,8 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture != null ? texture.name : "Sprite" };
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
+            new Sprite { name = texture != null ? texture.name : "Sprite" };
     }
 
     public sealed class Camera : Behaviour
@@ -73,8 +68,6 @@ namespace UnityEngine
     {
         private float _alpha = 1f;
         public void SetAlpha(float alpha) => _alpha = alpha;
-        public float GetAlpha() => _alpha;
-        public bool cull { get; set; }
     }
 
     public static class RectTransformUtility
@@ -99,8 +92,6 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(json)) return default;
             return JsonSerializer.Deserialize<T>(json, Options);
         }
-
-        public static string ToJson(object obj) => JsonSerializer.Serialize(obj, obj.GetType(), Options);
     }
 
     public static class Resources

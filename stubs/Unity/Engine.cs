@@ -40,8 +40,7 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledDeltaTime = FrameSeconds;
             Time.unscaledTime += FrameSeconds;
-            Time.deltaTime = FrameSeconds * Time.timeScale;
-            Time.time += Time.deltaTime;
+            Time.time += FrameSeconds;
 
             Input.Down.Clear();
             foreach (KeyCode k in Device)

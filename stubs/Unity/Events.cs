@@ -10,7 +10,6 @@ namespace UnityEngine.Events
 
     public abstract class UnityEventBase
     {
-        internal abstract int ListenerCount { get; }
         public abstract void RemoveAllListeners();
     }
 
@@ -18,9 +17,7 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _calls = new List<UnityAction>();
 
-        internal override int ListenerCount => _calls.Count;
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public override void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke()
@@ -37,9 +34,7 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 
-        internal override int ListenerCount => _calls.Count;
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
         public override void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke(T0 arg0)

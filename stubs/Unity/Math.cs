@@ -1,5 +1,7 @@
-// Stand-in for the Unity engine's value types and math helpers (UnityEngine): only what the plugin
-// and the stand-in game call. Not the engine; no renderer.
+// Stand-in for the Unity engine's value types and helpers (UnityEngine): Vector2, Vector3, Color,
+// Rect, RectOffset, Mathf, Cursor, and the enums CursorLockMode, RenderMode,
+// AdditionalCanvasShaderChannels, TextAnchor and FindObjectsInactive. Only what the plugin and the
+// stand-in game call. Not the engine; no renderer.
 using System;
 using System.Globalization;
 
@@ -24,13 +26,9 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
 
         public bool Equals(Vector2 other) => this == other;
@@ -60,8 +58,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
@@ -81,7 +77,6 @@ namespace UnityEngine
         public float a;
 
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
 
@@ -105,8 +100,6 @@ namespace UnityEngine
 
         public Vector2 size => new Vector2(width, height);
         public Vector2 min => new Vector2(x, y);
-        public Vector2 max => new Vector2(x + width, y + height);
-        public Vector2 position => new Vector2(x, y);
         public float xMin => x;
         public float yMin => y;
         public float xMax => x + width;
@@ -135,19 +128,15 @@ namespace UnityEngine
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
         public static int Clamp(int v, int min, int max) => v < min ? min : (v > max ? max : v);
         public static float Clamp(float v, float min, float max) => v < min ? min : (v > max ? max : v);
-        public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static float Abs(float f) => Math.Abs(f);
     }
 
     public enum CursorLockMode
     {
         None,
-        Locked,
-        Confined
+        Locked
     }
 
     public static class Cursor
@@ -158,18 +147,13 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceOverlay
     }
 
     [Flags]
     public enum AdditionalCanvasShaderChannels
     {
-        None = 0,
         TexCoord1 = 1,
-        TexCoord2 = 2,
-        TexCoord3 = 4,
         Normal = 8,
         Tangent = 16
     }
@@ -178,13 +162,8 @@ namespace UnityEngine
     {
         UpperLeft,
         UpperCenter,
-        UpperRight,
         MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
+        MiddleCenter
     }
 
     public enum FindObjectsInactive
@@ -192,6 +171,4 @@ namespace UnityEngine
         Exclude,
         Include
     }
-
-    public class SerializeField : Attribute { }
 }

@@ -1,6 +1,7 @@
-// Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, Behaviour,
-// MonoBehaviour): hierarchy, lifecycle messages, Instantiate with reference remapping, deferred
-// Destroy. Only what the plugin and the stand-in game call; no renderer.
+// Stand-in for Unity's object model (UnityEngine.Object, GameObject, RequireComponent, Component,
+// Behaviour, MonoBehaviour, Coroutine, WaitForSeconds, Debug): hierarchy, lifecycle messages,
+// coroutines, Instantiate with reference remapping, deferred Destroy, log lines. Only what the plugin
+// and the stand-in game call; no renderer.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -48,14 +49,9 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.Destroyed;
         public override bool Equals(object other) => other is Object o ? this == o : (other == null && Destroyed);
         public override int GetHashCode() => _id;
         public override string ToString() => (name ?? string.Empty) + " (" + GetType().FullName + ")";
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
@@ -67,9 +63,7 @@ namespace UnityEngine
             return Cloner.LastMap.TryGetValue(original, out Object mapped) ? (T)mapped : null;
         }
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
             if (obj == null) return;
             Engine.PendingDestroy.Add(obj);
@@ -113,8 +107,6 @@ namespace UnityEngine
         /// <summary>A prefab or other asset: no lifecycle, kept across scene loads.</summary>
         internal bool IsAsset;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
 
         public GameObject(string name, params Type[] components)
@@ -139,7 +131,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy
@@ -191,8 +182,7 @@ namespace UnityEngine
         private void RequireComponents(Type type)
         {
             foreach (RequireComponent req in type.GetCustomAttributes<RequireComponent>(true))
-                foreach (Type t in new[] { req.m_Type0, req.m_Type1 })
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
@@ -213,8 +203,6 @@ namespace UnityEngine
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
         }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -261,9 +249,7 @@ namespace UnityEngine
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0;
-        public Type m_Type1;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
     }
 
     public class Component : Object
@@ -280,9 +266,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -410,9 +393,7 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) { Seconds = seconds; }
@@ -592,8 +573,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   :   Unity Log] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning:   Unity Log] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error  :   Unity Log] " + message);
         public static void LogException(Exception e) => Console.WriteLine("[Error  :   Unity Log] " + e);
     }

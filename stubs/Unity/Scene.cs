@@ -9,17 +9,14 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
-        Single,
-        Additive
+        Single
     }
 
     public struct Scene
     {
         public string name { get; internal set; }
         public int handle { get; internal set; }
-        public bool isLoaded => handle != 0;
         public bool IsValid() => handle != 0;
-        public int buildIndex => -1;
     }
 
     public static class SceneManager
@@ -45,16 +42,14 @@ namespace UnityEngine.SceneManagement
             return default;
         }
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        public static void LoadScene(string sceneName)
         {
             Scene previous = _active;
             Engine.FlushDestroys();
             if (previous.handle != 0) Engine.UnloadScene(previous.handle);
             _active = new Scene { name = sceneName, handle = _nextHandle++ };
             BuildScene?.Invoke(_active);
-            sceneLoaded?.Invoke(_active, mode);
+            sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
             activeSceneChanged?.Invoke(previous, _active);
         }
     }

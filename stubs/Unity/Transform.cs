@@ -45,8 +45,6 @@ namespace UnityEngine
             localScale = other.localScale;
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             if (ReferenceEquals(newParent, _parent)) return;
@@ -68,8 +66,6 @@ namespace UnityEngine
         }
 
         public Transform GetChild(int index) => Children[index];
-
-        public int GetSiblingIndex() => _parent != null ? _parent.Children.IndexOf(this) : 0;
 
         public void SetSiblingIndex(int index)
         {
@@ -111,8 +107,7 @@ namespace UnityEngine
     {
         public enum Axis
         {
-            Horizontal,
-            Vertical
+            Horizontal
         }
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
