@@ -188,6 +188,5 @@ public class CharacterItems : MonoBehaviourPun
     {
         Item ground = Item.Spawn(prefab, data, ItemState.Ground, position);
         ground.lastHolderCharacter = character;
-        character.refs.afflictions?.UpdateWeight();
     }
 }
