@@ -65,6 +65,8 @@ namespace PEAK_Tool_Belt
         private static bool _useHost;
         private static bool _loaded;
         private static string _path;
+        // A file that is there but could not be read is left for the player to mend.
+        private static bool _unreadable;
 
         // The list an earlier version seeded. A version-1 file carrying exactly
         // that set is reseeded with the defaults; any other list is the player's.
@@ -92,7 +94,8 @@ namespace PEAK_Tool_Belt
             if (!Load() || _local.Count == 0)
             {
                 SeedDefaults();
-                Save(); // first run: the file on disk becomes the editable starting point
+                if (!_unreadable)
+                    Save(); // first run: the file on disk becomes the editable starting point
             }
             _loaded = true;
             Plugin.Log.LogInfo("Belt list has " + _local.Count + " saved item(s).");
@@ -349,6 +352,7 @@ namespace PEAK_Tool_Belt
             catch (Exception ex)
             {
                 Plugin.Log.LogWarning("Could not load belt item list: " + ex.Message);
+                _unreadable = true;
                 return false;
             }
         }

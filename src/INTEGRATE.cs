@@ -163,8 +163,8 @@ namespace PEAK_Tool_Belt
 
             Vector3[] corners = new Vector3[4];
             anchorRt.GetWorldCorners(corners);
-            // World corners are (bottom-left, top-left, top-right, bottom-right); midpoint of left edge.
-            Vector3 pos = (corners[0] + corners[1]) * 0.5f;
+            // World corners are (bottom-left, top-left, top-right, bottom-right); midpoint of bottom edge.
+            Vector3 pos = (corners[0] + corners[3]) * 0.5f;
             // The list's top-centre pivot is placed at the point computed above, so the list hangs
             // downward from it.
             listRt.anchorMin = listRt.anchorMax = new Vector2(0.5f, 0.5f);
@@ -327,8 +327,8 @@ namespace PEAK_Tool_Belt
 
             Vector3[] corners = new Vector3[4];
             anchorRt.GetWorldCorners(corners);
-            // World corners are (bottom-left, top-left, top-right, bottom-right); midpoint of left edge.
-            Vector3 pos = (corners[0] + corners[1]) * 0.5f;
+            // World corners are (bottom-left, top-left, top-right, bottom-right); midpoint of bottom edge.
+            Vector3 pos = (corners[0] + corners[3]) * 0.5f;
             listRt.anchorMin = listRt.anchorMax = new Vector2(0.5f, 0.5f);
             listRt.pivot = new Vector2(0.5f, 1f);
             listRt.position = pos;

@@ -245,7 +245,7 @@ namespace PEAK_Tool_Belt
                     sb.Append(' ');
                     continue;
                 }
-                if (i > 0 && char.IsUpper(c) && !char.IsUpper(name[i - 1]) && name[i - 1] != ' ')
+                if (i > 0 && char.IsUpper(c) && !char.IsUpper(name[i - 1]) && sb[sb.Length - 1] != ' ')
                     sb.Append(' ');
                 sb.Append(c);
             }

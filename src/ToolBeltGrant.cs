@@ -31,9 +31,9 @@ namespace PEAK_Tool_Belt {
                             try { world.Interact(ch); return GrantResult.Recalled; }
                             catch (Exception e) { Plugin.Log.LogWarning("Could not pick up existing belt item: " + e.Message); }
                         }
-                        // A new copy is spawned only if the world copy was destroyed and pickup is
-                        // allowed. Otherwise the result is Recalled and nothing is spawned.
-                        if (!ToolBeltMark.TryDestroyWorld(world) || !ToolBeltMark.CanPickup(player, entry))
+                        // Only when pickup is allowed is the world copy destroyed and a new copy
+                        // spawned. Otherwise the result is Recalled and nothing is spawned.
+                        if (!ToolBeltMark.CanPickup(player, entry) || !ToolBeltMark.TryDestroyWorld(world))
                             return GrantResult.Recalled;
                     }
                 }

@@ -14,7 +14,7 @@ namespace PEAK_Tool_Belt.Tests
             + "        {\"id\": 34, \"prefab\": \"Guidebook\", \"isProtected\": true, \"count\": 1}\n";
 
         [Fact]
-        public void VersionOneFileIsMigratedAndDamagedFileGivesDefaults()
+        public void VersionOneFileIsMigratedAndDamagedFileGivesDefaultsAndIsKept()
         {
             using var host = new Host();
             string[] old = { "Binoculars", "Bugle", "Compass", "Conch", "Flare", "Frisbee", "Guidebook", "Lantern",
@@ -38,7 +38,7 @@ namespace PEAK_Tool_Belt.Tests
             string log = host.Run("quit");
             Assert.Contains("[Warning:PEAK Tool Belt] Could not load belt item list: ", log);
             Assert.Contains("Belt list has 4 saved item(s).", log);
-            Assert.Contains(Defaults, File.ReadAllText(host.ItemsFile).Replace("\r\n", "\n"));
+            Assert.Equal("{\"version\": 2, \"items\": [{\"id\": 3", File.ReadAllText(host.ItemsFile));
         }
     }
 

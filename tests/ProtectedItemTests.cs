@@ -13,15 +13,16 @@ namespace PEAK_Tool_Belt.Tests
             new[] { "down T", "frames 2", "enter ToolBeltSlot_" + slot, "up T", "frames 2", "wait 0.5" };
 
         [Fact]
-        public void TakingAgainReusesTheCopyQRemovesItAndAWorldCopyIsRecalled()
+        public void TakingAgainReusesTheCopyQRemovesItAndAWorldCopyIsRecalledOnlyIntoAFreePocket()
         {
             using var host = new Host();
             string log = host.Run(new[] { "scene Airport" }
                 .Concat(Take(0)).Concat(Take(0)).Concat(new[] { "inventory", "press Q", "inventory", "spawn Compass" })
-                .Concat(Take(2)).Concat(new[] { "inventory" }).ToArray());
+                .Concat(Take(2)).Concat(new[] { "inventory" })
+                .Concat(Take(1)).Concat(Take(3)).Concat(new[] { "spawn Binoculars" }).Concat(Take(0)).Concat(new[] { "inventory" }).ToArray());
 
             string[] inv = log.Split("held: ").Skip(1).ToArray();
-            Assert.Equal(3, inv.Length);
+            Assert.Equal(4, inv.Length);
             string guid = inv[0].Split('{', '}')[1];
             Assert.StartsWith("Binoculars {" + guid + "} [belt, protected]", inv[0]);
             Assert.Contains("pocket 1: Binoculars {" + guid + "} [belt, protected]", inv[0]);
@@ -30,6 +31,9 @@ namespace PEAK_Tool_Belt.Tests
             Assert.DoesNotContain("Binoculars", inv[1]);
             Assert.Contains("pocket 1: Compass {", inv[2]);
             Assert.DoesNotContain("ground:", inv[2]);
+            // all pockets full: the world copy cannot be picked up and stays where it lies
+            Assert.Contains("pocket 3: Guidebook {", inv[3]);
+            Assert.Contains("ground: Binoculars {", inv[3]);
         }
     }
 
