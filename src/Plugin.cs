@@ -89,7 +89,7 @@ public class Plugin : BaseUnityPlugin
         CheckScene(SceneManager.GetActiveScene().name);
         StartCoroutine(WaitForItemDatabase());
 
-        Log.LogInfo("PEAK Tool Belt v2.0.0 loaded. Open the menu with " + FormatMenuHotkey() + ".");
+        Log.LogInfo(PluginName + " v" + PluginVersion + " loaded. Open the menu with " + FormatMenuHotkey() + ".");
     }
 
     /// <summary>

@@ -500,9 +500,9 @@ internal sealed class ToolBeltNet : MonoBehaviourPunCallbacks, Photon.Realtime.I
     /// Payload layout: mod id, version, sub-code, then for config item ids, protected flags, prefab
     /// names and counts.
     /// </summary>
-    private const byte EventCode = 165;
+    private const byte EventCode = Plugin.EventCode;
     private const string ModId = Plugin.EventMagic;
-    private const int NetVersion = 2;
+    private const int NetVersion = Plugin.ProtocolVersion;
     private const byte SubConfig = 1;
     private const byte SubConfigRequest = 2;
     private Coroutine _debounce;
@@ -643,7 +643,7 @@ internal sealed class ToolBeltNet : MonoBehaviourPunCallbacks, Photon.Realtime.I
         {
             var pick = new BeltPick();
             // Ids outside 1..65535 leave ItemId at its default.
-            if (ids[i] > 0 && ids[i] <= 0xFFFF) pick.ItemId = (ushort)ids[i];
+            if (ids[i] > 0 && ids[i] <= ushort.MaxValue) pick.ItemId = (ushort)ids[i];
             if (prot != null && i < prot.Length) pick.Protected = prot[i];
             if (names != null && i < names.Length) pick.PrefabName = names[i];
             pick.Count = counts != null && i < counts.Length ? BeltStore.ClampCount(counts[i]) : 1;
