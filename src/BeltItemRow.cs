@@ -12,7 +12,7 @@ namespace PEAK_Tool_Belt
     /// <summary>
     /// Checkbox for belt membership; ProtectedToggle is the star beside it.
     /// </summary>
-    internal Toggle OnToggle;
+    internal Toggle BeltToggle;
     internal Toggle ProtectedToggle;
     internal TMP_InputField CountField;
     internal TextMeshProUGUI NameLabel;

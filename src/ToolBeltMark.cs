@@ -554,10 +554,10 @@ namespace PEAK_Tool_Belt
                 existing.Value = value;
                 return;
             }
-            IntItemData data2 = new IntItemData();
-            data2.Init();
-            data2.Value = value;
-            data.RegisterEntry<IntItemData>(key, data2);
+            IntItemData entry = new IntItemData();
+            entry.Init();
+            entry.Value = value;
+            data.RegisterEntry<IntItemData>(key, entry);
         }
 
         /// <summary>

@@ -642,7 +642,7 @@ namespace PEAK_Tool_Belt
         private BeltItemRow CreateRow(CatalogItem item)
         {
             bool on = BeltStore.IsOnBelt(item.Id, item.PrefabName);
-            bool owned = BeltStore.IsProtected(item.Id, item.PrefabName);
+            bool isProtected = BeltStore.IsProtected(item.Id, item.PrefabName);
             int count = BeltStore.GetCount(item.Id, item.PrefabName);
             bool hostLocked = BeltStore.HostControls;
 
@@ -652,19 +652,19 @@ namespace PEAK_Tool_Belt
             ((HorizontalLayoutGroup)ToolBeltUi.AddHorizontalLayout(go, 8f)).childAlignment =
                 TextAnchor.MiddleLeft;
 
-            Toggle toggle = ToolBeltUi.CreateCheckBox(CheckHolder(go.transform, 52f), on,
+            Toggle beltToggle = ToolBeltUi.CreateCheckBox(CheckHolder(go.transform, 52f), on,
                 value => OnBeltToggled(item, value), 22f);
-            toggle.interactable = !hostLocked;
+            beltToggle.interactable = !hostLocked;
 
-            Toggle ownedToggle = ToolBeltUi.CreateCheckBox(CheckHolder(go.transform, 84f), owned,
+            Toggle protectedToggle = ToolBeltUi.CreateCheckBox(CheckHolder(go.transform, 84f), isProtected,
                 value => OnProtectedToggled(item, value), 22f);
-            ownedToggle.interactable = !hostLocked;
+            protectedToggle.interactable = !hostLocked;
 
             TMP_InputField countField = ToolBeltUi.CreateCompactNumberField(CheckHolder(go.transform, 64f),
                 count.ToString(), value => OnCountEdited(item, value), 56f, 30f);
             // The amount is editable only when the host isn't in control and the item is on the
             // belt and not protected. RefreshRowColors keeps the same rule.
-            countField.interactable = !hostLocked && on && !owned;
+            countField.interactable = !hostLocked && on && !isProtected;
 
             TextMeshProUGUI name = ToolBeltUi.CreateLabel(go.transform, "Name", item.DisplayName, 17f,
                 FontStyles.Normal, TextAlignmentOptions.Left);
@@ -676,8 +676,8 @@ namespace PEAK_Tool_Belt
             BeltItemRow row = go.AddComponent<BeltItemRow>();
             row.Item = item;
             row.OnBelt = on;
-            row.OnToggle = toggle;
-            row.ProtectedToggle = ownedToggle;
+            row.BeltToggle = beltToggle;
+            row.ProtectedToggle = protectedToggle;
             row.CountField = countField;
             row.NameLabel = name;
 
@@ -826,18 +826,18 @@ namespace PEAK_Tool_Belt
                 BeltItemRow row = _rows[i];
                 if (row == null || row.Item == null) continue;
                 row.OnBelt = BeltStore.IsOnBelt(row.Item.Id, row.Item.PrefabName);
-                bool owned = BeltStore.IsProtected(row.Item.Id, row.Item.PrefabName);
+                bool isProtected = BeltStore.IsProtected(row.Item.Id, row.Item.PrefabName);
                 bool hostLocked = BeltStore.HostControls;
 
-                ToolBeltUi.SetToggleVisual(row.OnToggle, row.OnBelt);
-                ToolBeltUi.SetToggleVisual(row.ProtectedToggle, owned);
+                ToolBeltUi.SetToggleVisual(row.BeltToggle, row.OnBelt);
+                ToolBeltUi.SetToggleVisual(row.ProtectedToggle, isProtected);
 
                 if (row.NameLabel != null)
                     row.NameLabel.color = row.OnBelt ? ToolBeltUi.Cream : ToolBeltUi.CreamDim;
 
                 if (row.CountField != null)
                 {
-                    row.CountField.interactable = !hostLocked && row.OnBelt && !owned;
+                    row.CountField.interactable = !hostLocked && row.OnBelt && !isProtected;
                     string countStr = BeltStore.GetCount(row.Item.Id, row.Item.PrefabName).ToString();
                     // The text is only assigned when it differs, because setting an input field's
                     // text raises its change events.

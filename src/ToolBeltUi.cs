@@ -1105,13 +1105,13 @@ namespace PEAK_Tool_Belt
                 // The resume, settings and quit buttons are tried in that order, and the first one
                 // found becomes the cached donor. Exceptions are swallowed so that a missing menu
                 // falls through to the main-menu search below.
-                var resume =
+                var pauseButton =
                     MenuAccess.GetPauseMenuButton(page, "m_resumeButton") ??
                     MenuAccess.GetPauseMenuButton(page, "m_settingsButton") ??
                     MenuAccess.GetPauseMenuButton(page, "m_quitButton");
-                if (resume != null)
+                if (pauseButton != null)
                 {
-                    _buttonDonor = resume.gameObject;
+                    _buttonDonor = pauseButton.gameObject;
                     return _buttonDonor;
                 }
             }
