@@ -83,7 +83,7 @@ namespace PEAK_Tool_Belt
 
         public static IReadOnlyList<BeltPick> Active
         {
-            get { return _useHost ? (IReadOnlyList<BeltPick>)_host : _local; }
+            get { return _useHost ? _host : _local; }
         }
 
         public static void Initialize()

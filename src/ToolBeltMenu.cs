@@ -410,7 +410,7 @@ namespace PEAK_Tool_Belt
             GameObject actions = new GameObject("Actions", typeof(RectTransform));
             actions.transform.SetParent(_panel, false);
             ToolBeltUi.MakeNonCollapsing(actions, 40f);
-            ((HorizontalLayoutGroup)ToolBeltUi.AddHorizontalLayout(actions, 8f)).childAlignment =
+            ToolBeltUi.AddHorizontalLayout(actions, 8f).childAlignment =
                 TextAnchor.MiddleCenter;
             ToolBeltUi.CreateButton(actions.transform, "Reset defaults", ResetDefaults, new Vector2(170f, 36f));
             ToolBeltUi.CreateButton(actions.transform, "Clear belt", ClearBelt, new Vector2(140f, 36f));
@@ -428,7 +428,7 @@ namespace PEAK_Tool_Belt
             GameObject footer = new GameObject("Footer", typeof(RectTransform));
             footer.transform.SetParent(_panel, false);
             ToolBeltUi.MakeNonCollapsing(footer, 44f);
-            ((HorizontalLayoutGroup)ToolBeltUi.AddHorizontalLayout(footer, 10f)).childAlignment =
+            ToolBeltUi.AddHorizontalLayout(footer, 10f).childAlignment =
                 TextAnchor.MiddleCenter;
             ToolBeltUi.CreateButton(footer.transform, "Close", CloseInternal, new Vector2(160f, 40f));
         }
@@ -438,7 +438,7 @@ namespace PEAK_Tool_Belt
             GameObject row = new GameObject("Hotkey_" + id, typeof(RectTransform));
             row.transform.SetParent(parent, false);
             ToolBeltUi.MakeNonCollapsing(row, 36f);
-            ((HorizontalLayoutGroup)ToolBeltUi.AddHorizontalLayout(row, 8f)).childAlignment =
+            ToolBeltUi.AddHorizontalLayout(row, 8f).childAlignment =
                 TextAnchor.MiddleLeft;
 
             TextMeshProUGUI lbl = ToolBeltUi.CreateLabel(row.transform, "Lbl", label, 16f, FontStyles.Normal,
@@ -472,7 +472,7 @@ namespace PEAK_Tool_Belt
             GameObject row = new GameObject("Key_" + id, typeof(RectTransform));
             row.transform.SetParent(parent, false);
             ToolBeltUi.MakeNonCollapsing(row, 36f);
-            ((HorizontalLayoutGroup)ToolBeltUi.AddHorizontalLayout(row, 8f)).childAlignment =
+            ToolBeltUi.AddHorizontalLayout(row, 8f).childAlignment =
                 TextAnchor.MiddleLeft;
 
             TextMeshProUGUI lbl = ToolBeltUi.CreateLabel(row.transform, "Lbl", label, 16f, FontStyles.Normal,
@@ -491,7 +491,7 @@ namespace PEAK_Tool_Belt
             GameObject row = new GameObject("Columns", typeof(RectTransform));
             row.transform.SetParent(parent, false);
             ToolBeltUi.MakeNonCollapsing(row, 36f);
-            ((HorizontalLayoutGroup)ToolBeltUi.AddHorizontalLayout(row, 8f)).childAlignment =
+            ToolBeltUi.AddHorizontalLayout(row, 8f).childAlignment =
                 TextAnchor.MiddleLeft;
 
             TextMeshProUGUI lbl = ToolBeltUi.CreateLabel(row.transform, "Lbl", "Slots per row", 16f,
@@ -515,7 +515,7 @@ namespace PEAK_Tool_Belt
             GameObject saveRow = new GameObject("PresetSave", typeof(RectTransform));
             saveRow.transform.SetParent(parent, false);
             ToolBeltUi.MakeNonCollapsing(saveRow, 38f);
-            ((HorizontalLayoutGroup)ToolBeltUi.AddHorizontalLayout(saveRow, 8f)).childAlignment =
+            ToolBeltUi.AddHorizontalLayout(saveRow, 8f).childAlignment =
                 TextAnchor.MiddleLeft;
             _presetNameField = ToolBeltUi.CreateTextField(saveRow.transform, "Preset name", 280f, 36f);
             ToolBeltUi.CreateButton(saveRow.transform, "Save preset", SaveCurrentPreset, new Vector2(150f, 36f));
@@ -617,7 +617,7 @@ namespace PEAK_Tool_Belt
             GameObject header = new GameObject("Header", typeof(RectTransform));
             header.transform.SetParent(parent, false);
             ToolBeltUi.MakeNonCollapsing(header, 24f);
-            ((HorizontalLayoutGroup)ToolBeltUi.AddHorizontalLayout(header, 8f)).childAlignment =
+            ToolBeltUi.AddHorizontalLayout(header, 8f).childAlignment =
                 TextAnchor.MiddleLeft;
             AddHeaderLabel(header.transform, "Belt", 52f);
             AddHeaderLabel(header.transform, "Protected", 84f);
@@ -649,7 +649,7 @@ namespace PEAK_Tool_Belt
             GameObject go = new GameObject("Item_" + item.PrefabName, typeof(RectTransform));
             go.transform.SetParent(_listContent, false);
             ToolBeltUi.MakeNonCollapsing(go, 38f);
-            ((HorizontalLayoutGroup)ToolBeltUi.AddHorizontalLayout(go, 8f)).childAlignment =
+            ToolBeltUi.AddHorizontalLayout(go, 8f).childAlignment =
                 TextAnchor.MiddleLeft;
 
             Toggle beltToggle = ToolBeltUi.CreateCheckBox(CheckHolder(go.transform, 52f), on,
@@ -1127,7 +1127,6 @@ namespace PEAK_Tool_Belt
             for (int i = 0; i < _listenKeys.Length; i++)
             {
                 KeyCode key = _listenKeys[i];
-                int n = (int)key;
                 if (key == KeyCode.None) continue;
                 // Escape is skipped here because Update treats it as cancel before this method is
                 // reached.
@@ -1135,7 +1134,7 @@ namespace PEAK_Tool_Belt
                 // Mouse buttons can't be bound, so clicking around the menu while waiting for a
                 // key doesn't rebind. Mouse0 to Mouse6 are consecutive KeyCode values. Keys are
                 // checked in enum order, and the first key down this frame wins.
-                if (n >= (int)KeyCode.Mouse0 && n <= (int)KeyCode.Mouse6) continue;
+                if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6) continue;
                 if (Input.GetKeyDown(key)) return key;
             }
             return KeyCode.None;
